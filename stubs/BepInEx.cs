@@ -135,9 +135,9 @@ namespace BepInEx.Configuration
             string section = "";
             foreach (string line in File.ReadAllLines(path).Select(l => l.Trim()))
             {
+                string[] pair = line.Split('=', 2);
                 if (line.StartsWith("[")) section = line.Trim('[', ']');
-                else if (!line.StartsWith("#") && line.Contains('='))
-                    fromFile[(section, line[..line.IndexOf('=')].Trim())] = line[(line.IndexOf('=') + 1)..].Trim();
+                else if (!line.StartsWith("#") && pair.Length == 2) fromFile[(section, pair[0].Trim())] = pair[1].Trim();
             }
         }
 
