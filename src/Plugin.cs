@@ -192,9 +192,14 @@ namespace FogPetrify
         internal static void HostBroadcastIfMaster()
         {
             // The SettingChanged hook fires even outside a room, so this guards against raising
-            // events with no connection. Non-hosts' edits stay local and are later overwritten by
+            // events with no connection; there the player runs on its own config, so the edit is
+            // applied at once. Non-hosts' edits in a room stay local and are later overwritten by
             // the host's values.
-            if (!PhotonNetwork.IsConnectedAndReady || !PhotonNetwork.InRoom) return;
+            if (!PhotonNetwork.IsConnectedAndReady || !PhotonNetwork.InRoom)
+            {
+                ApplyLocalConfigToSynced();
+                return;
+            }
             if (!PhotonNetwork.IsMasterClient) return;
 
             // Reload from config first so the broadcast carries the host's latest edits rather

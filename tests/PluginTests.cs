@@ -202,11 +202,14 @@ namespace FogPetrify.Tests
         }
 
         [Fact]
-        public void OutsideARoom_AnEditSendsNothing_AndANewMasterSendsItsOwnSettings()
+        public void OutsideARoom_AnEditSendsNothingAndRunsAtOnce_AndANewMasterSendsItsOwnSettings()
         {
             PhotonNetwork.LeaveRoom();
             Plugin.FogSpeed!.Value = 8;
             Assert.Empty(PhotonNetwork.Sent);
+            var handler = new OrbFogHandler();
+            handler.Update();
+            Assert.Equal(0.4f, handler.speed, 5);
 
             PhotonNetwork.JoinRoom(2, 1);
             PhotonNetwork.SwitchMaster(2);
