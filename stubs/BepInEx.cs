@@ -149,10 +149,15 @@ namespace BepInEx.Configuration
             if (entries.TryGetValue((section, key), out ConfigEntryBase? bound)) return (ConfigEntry<T>)bound;
 
             T initial = defaultValue;
+            // A value in the file that cannot be read keeps the default, which is written back in its place.
             if (fromFile.TryGetValue((section, key), out string? text))
-                initial = typeof(T).IsEnum
-                    ? (T)Enum.Parse(typeof(T), text, true)
-                    : (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+                try
+                {
+                    initial = typeof(T).IsEnum
+                        ? (T)Enum.Parse(typeof(T), text, true)
+                        : (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+                }
+                catch (Exception e) when (e is FormatException || e is OverflowException || e is ArgumentException) { }
             var entry = new ConfigEntry<T>(this, configDescription ?? new ConfigDescription(""), initial) { Section = section, Key = key };
             entries[(section, key)] = entry;
             Save();
