@@ -161,7 +161,7 @@ namespace FogPetrify
             PhotonNetwork.AddCallbackTarget(new ConfigNetworkSync());
 
             var harmony = new Harmony(Id);
-            harmony.PatchAll(typeof(OrbFogHandler_AwakeLogPatch));
+            harmony.PatchAll(typeof(OrbFogHandler_StartPatch));
             harmony.PatchAll(typeof(OrbFogHandler_ControlPatch));
             harmony.PatchAll(typeof(FogSphere_ColorPatch));
             harmony.PatchAll(typeof(CharacterAfflictions_AddStatus_Patch));
@@ -312,7 +312,7 @@ namespace FogPetrify
     }
 
     [HarmonyPatch(typeof(OrbFogHandler), "Start")]
-    public static class OrbFogHandler_AwakeLogPatch
+    public static class OrbFogHandler_StartPatch
     {
         private static void Postfix(OrbFogHandler __instance)
         {
